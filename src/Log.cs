@@ -7,7 +7,6 @@ using System.Diagnostics;
 using System.Configuration;
 
 using NSpring.Logging;
-using NSpring.Logging.Handlers;
 using NSpring.Logging.EventFormatters;
 using NSpring.Logging.DataFormatters;
 using NSpring.Logging.Loggers;
