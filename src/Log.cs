@@ -99,7 +99,7 @@ namespace Mironex.TerraVista
 
                string rlev = (string) sr.GetValue("LogReleaseLevel", typeof(string));;
                if (rlev != null) {
-                  rLevel = ParseLevel(rlev);
+                  rLevel = ParseLevel(rlev) ?? rLevel;
                }
 
             } catch {}
