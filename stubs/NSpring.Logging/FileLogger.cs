@@ -116,7 +116,7 @@ namespace NSpring.Logging.Loggers
             archive = Path.Combine(ArchiveDirectoryPath, name + "." + number + Path.GetExtension(FilePath));
          } while (File.Exists(archive));
          File.Move(FilePath, archive);
-         m_file = new FileStream(FilePath, FileMode.Append, FileAccess.Write, FileShare.Read);
+         Open();
       }
    }
 }
