@@ -40,6 +40,7 @@ namespace Mironex.TerraVista
       private Level  m_assertLevel;
       private uint   m_identLevel;
       private string m_fileDirtectoryPath = null;
+      private bool   m_firstOpen = true;
 
       private string fname = m_defaultFileName;
 
@@ -232,6 +233,11 @@ namespace Mironex.TerraVista
 				m_fileDirtectoryPath = di.FullName + Path.DirectorySeparatorChar;
 
 				m_log.FilePath = m_fileDirtectoryPath + fname;
+				// As the constructor does in the working directory, the first Open deletes a log
+				// left in this directory by a previous run. A failed delete is ignored.
+				if (m_firstOpen) {
+					try { File.Delete(m_log.FilePath); } catch {}
+				}
 			} else {
 				m_log.FilePath = fname;
 			}
@@ -242,6 +248,7 @@ namespace Mironex.TerraVista
             fmt.DataFormatter = new FlatDataFormatter();
             m_log.EventFormatter = fmt;
             m_log.Open();
+            m_firstOpen = false;
         } catch {}
 
       }
