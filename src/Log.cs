@@ -41,6 +41,7 @@ namespace Mironex.TerraVista
       private uint   m_identLevel;
       private string m_fileDirtectoryPath = null;
       private bool   m_firstOpen = true;
+      private string m_loggerProblem = null;
 
       private string fname = m_defaultFileName;
 
@@ -189,12 +190,9 @@ namespace Mironex.TerraVista
          m_log.Level = rLevel;
 
 
-         // Configuration problems are reported through logConfig, which writes only while logging
-         // is enabled. The file is not open yet at this point.
-         if (loggerProblem != null) {
-            logConfig(loggerProblem);
-
-         }
+         // A configuration problem is kept until Open, since logConfig writes only while logging
+         // is enabled and the file is not open yet at this point.
+         m_loggerProblem = loggerProblem;
 
       }
 
@@ -248,6 +246,11 @@ namespace Mironex.TerraVista
             fmt.DataFormatter = new FlatDataFormatter();
             m_log.EventFormatter = fmt;
             m_log.Open();
+
+            // A configuration problem met by the constructor is written by the first Open.
+            if (m_firstOpen && m_loggerProblem != null) {
+               logConfig(m_loggerProblem);
+            }
             m_firstOpen = false;
         } catch {}
 
