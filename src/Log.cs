@@ -90,7 +90,7 @@ namespace Mironex.TerraVista
 
             try {
 
-               string dlev = (string) sr.GetValue("LogDebugLevel", typeof(string));;
+               string dlev = (string) sr.GetValue("LogDebugLevel", typeof(string));
                if (dlev != null) {
                   dLevel = ParseLevel(dlev);
                }
@@ -99,7 +99,7 @@ namespace Mironex.TerraVista
 
             try {
 
-               string rlev = (string) sr.GetValue("LogReleaseLevel", typeof(string));;
+               string rlev = (string) sr.GetValue("LogReleaseLevel", typeof(string));
                if (rlev != null) {
                   rLevel = ParseLevel(rlev) ?? rLevel;
                }
@@ -107,7 +107,7 @@ namespace Mironex.TerraVista
             } catch {}
 
             try {
-               string evtf = (string) sr.GetValue("LogEventFormat", typeof(string));;
+               string evtf = (string) sr.GetValue("LogEventFormat", typeof(string));
                if (evtf != null) {
                   m_eventFormat = evtf;
                }
@@ -126,7 +126,7 @@ namespace Mironex.TerraVista
 
             try {
 
-               int mfs = (int) sr.GetValue("LogMaxFileSize", typeof(int));;
+               int mfs = (int) sr.GetValue("LogMaxFileSize", typeof(int));
                if (mfs > 0) {
                   maxFileSize   = mfs;
                }
@@ -143,7 +143,7 @@ namespace Mironex.TerraVista
 
             try {     
                // Zero or a negative value keeps the default three-space tab.
-               int space = (int) sr.GetValue("LogTabSpacing", typeof(int));;
+               int space = (int) sr.GetValue("LogTabSpacing", typeof(int));
                if (space > 0) {
                   m_tabSpace = "";
                   for (int i = 0; i < space; i++) {
