@@ -303,8 +303,7 @@ namespace Mironex.TerraVista
          set {
             lock(monitor) {
                m_tabSpace = "";
-               int maxspace = value;
-               for (int x = 0; x < maxspace; x++) {
+               for (int x = 0; x < value; x++) {
                   m_tabSpace += " ";
                }
             }
