@@ -39,7 +39,7 @@ namespace Mironex.TerraVista
       private Level  m_methodLevel;
       private Level  m_assertLevel;
       private uint   m_identLevel;
-      private string m_fileDirtectoryPath = null;
+      private string m_fileDirectoryPath = null;
       private bool   m_firstOpen = true;
       private string m_loggerProblem = null;
 
@@ -223,14 +223,14 @@ namespace Mironex.TerraVista
         try {
 			// The directory is created if it is missing, and its full path is stored with a
 			// trailing separator so that the file name can simply be appended.
-			if (m_fileDirtectoryPath != null) {
-				DirectoryInfo di = new DirectoryInfo(m_fileDirtectoryPath);
+			if (m_fileDirectoryPath != null) {
+				DirectoryInfo di = new DirectoryInfo(m_fileDirectoryPath);
 				if (!di.Exists) {
 					di.Create();
 				}
-				m_fileDirtectoryPath = di.FullName + Path.DirectorySeparatorChar;
+				m_fileDirectoryPath = di.FullName + Path.DirectorySeparatorChar;
 
-				m_log.FilePath = m_fileDirtectoryPath + fname;
+				m_log.FilePath = m_fileDirectoryPath + fname;
 				// As the constructor does in the working directory, the first Open deletes a log
 				// left in this directory by a previous run. A failed delete is ignored.
 				if (m_firstOpen) {
@@ -330,7 +330,7 @@ namespace Mironex.TerraVista
       /// </summary>
       public string FileDirectoryPath {
          get {
-            return m_fileDirtectoryPath;
+            return m_fileDirectoryPath;
          }
          set {
             lock(monitor) {
@@ -338,9 +338,9 @@ namespace Mironex.TerraVista
                // writes the file name relative to the working directory. A null value throws here.
                value = value.Trim();
                if (value.Length == 0) {
-                  m_fileDirtectoryPath = null;
+                  m_fileDirectoryPath = null;
                } else {
-                  m_fileDirtectoryPath = value;
+                  m_fileDirectoryPath = value;
                }
             }
          }
